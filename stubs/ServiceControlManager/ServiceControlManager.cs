@@ -92,6 +92,7 @@ namespace System.ServiceProcess
 
         public void Close()
         {
+            // Each call opens and closes its own key, so nothing stays open between them.
         }
 
         void SetStatus(ServiceControllerStatus status)
