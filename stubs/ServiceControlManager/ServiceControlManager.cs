@@ -65,7 +65,13 @@ namespace System.ServiceProcess
             using (RegistryKey services = Registry.LocalMachine.CreateSubKey(SERVICES_REGISTRY_PATH))
             {
                 return services.GetSubKeyNames()
-                    .Select(key => services.OpenSubKey(key).GetValue(SERVICE_NAME) as string)
+                    .Select(key =>
+                    {
+                        using (RegistryKey service = services.OpenSubKey(key))
+                        {
+                            return service.GetValue(SERVICE_NAME) as string;
+                        }
+                    })
                     .Where(name => name != null)
                     .Select(name => new ServiceController(name))
                     .ToArray();
@@ -108,6 +114,7 @@ namespace System.ServiceProcess
             RegistryKey key = Registry.LocalMachine.OpenSubKey(SERVICES_REGISTRY_PATH + ServiceName, writable);
             if (key == null || key.GetValue(SERVICE_NAME) == null)
             {
+                key?.Close();
                 throw new InvalidOperationException("Service " + ServiceName + " was not found.");
             }
             return key;
