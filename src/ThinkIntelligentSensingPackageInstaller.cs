@@ -39,6 +39,10 @@ namespace Evritra.Vantage.Installer
         /// subkeys.
         /// </summary>
         const string LISS_REGISTRY_PATH = @"SYSTEM\CurrentControlSet\Services\SmartSense";
+        /// <summary>
+        /// How long Install waits for the started service to report that it is running.
+        /// </summary>
+        const int SERVICE_START_TIMEOUT_SECONDS = 30;
 
         /// <summary>
         /// Installs encapsulated files and registers
@@ -131,12 +135,14 @@ namespace Evritra.Vantage.Installer
                     /// service registration is complete, start the Smart Sense Service
                     controller = new ServiceController(SERVICE_NAME_ADDIN_SMART_SENSE);
                     controller.Start();
-                    // Blocks with no timeout until the service reports that it is running.
-                    controller.WaitForStatus(ServiceControllerStatus.Running);
+                    // Blocks until the service reports that it is running, or throws once the
+                    // timeout has passed.
+                    controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(SERVICE_START_TIMEOUT_SECONDS));
                 }
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
@@ -196,6 +202,7 @@ namespace Evritra.Vantage.Installer
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {

@@ -87,6 +87,14 @@ namespace Evritra.Vantage.Installer.Tests
         }
 
         [Fact]
+        public void Install_WithoutPackageFolder_Throws()
+        {
+            Directory.Delete(PACKAGE_PATH);
+
+            Assert.Throws<DirectoryNotFoundException>(() => installation.Install("1.0"));
+        }
+
+        [Fact]
         public void Uninstall_RemovesServiceFolderAndRegistryKey()
         {
             File.WriteAllText(PACKAGE_PATH + "SSSvc.exe", "service");

@@ -7,6 +7,7 @@
 using System.Collections;
 using System.ComponentModel;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Microsoft.Win32;
@@ -90,8 +91,18 @@ namespace System.ServiceProcess
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus)
         {
+            WaitForStatus(desiredStatus, TimeSpan.MaxValue);
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            Stopwatch waited = Stopwatch.StartNew();
             while (Status != desiredStatus)
             {
+                if (waited.Elapsed > timeout)
+                {
+                    throw new TimeoutException("Service " + ServiceName + " did not reach " + desiredStatus + " in time.");
+                }
                 Thread.Sleep(100);
             }
         }
