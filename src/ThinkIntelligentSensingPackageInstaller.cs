@@ -69,7 +69,7 @@ namespace Evritra.Vantage.Installer
                             // is unregistered.
                             sc.WaitForStatus(ServiceControllerStatus.Stopped);
                         }
-                        installer.Context = new System.Configuration.Install.InstallContext();
+                        installer.Context = new InstallContext();
                         installer.ServiceName = SERVICE_NAME_SMART_SENSE;
                         installer.Uninstall(null);
                         // Only the first service with this name is handled.
@@ -88,7 +88,7 @@ namespace Evritra.Vantage.Installer
                             sc.Stop();
                             sc.WaitForStatus(ServiceControllerStatus.Stopped);
                         }
-                        installer.Context = new System.Configuration.Install.InstallContext();
+                        installer.Context = new InstallContext();
                         installer.ServiceName = SERVICE_NAME_ADDIN_SMART_SENSE;
                         installer.Uninstall(null);
                         break;
@@ -183,7 +183,7 @@ namespace Evritra.Vantage.Installer
                             controller.Stop();
                             controller.WaitForStatus(ServiceControllerStatus.Stopped);
                         }
-                        installer.Context = new System.Configuration.Install.InstallContext();
+                        installer.Context = new InstallContext();
                         installer.ServiceName = SERVICE_NAME_ADDIN_SMART_SENSE;
                         installer.Uninstall(null);
                         break;
