@@ -132,7 +132,7 @@ namespace Evritra.Vantage.Installer
                     installer.Parent = processInstaller;
                     IDictionary stateSaver = new ListDictionary();
                     installer.Install(stateSaver);
-                    /// service registration is complete, start the Smart Sense Service
+                    // service registration is complete, start the Smart Sense Service
                     controller = new ServiceController(SERVICE_NAME_ADDIN_SMART_SENSE);
                     controller.Start();
                     // Blocks until the service reports that it is running, or throws once the
@@ -189,14 +189,14 @@ namespace Evritra.Vantage.Installer
                         break;
                     }
                 }
-                /// delete the service files
+                // delete the service files
                 string smartSensePath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\Evritra\SmartSense\";
                 if (Directory.Exists(smartSensePath))
                 {
                     // A recursive delete, which removes every copied file and any subfolders.
                     Directory.Delete(smartSensePath, true);
                 }
-                /// delete the service entry in the registry
+                // delete the service entry in the registry
                 Registry.LocalMachine.DeleteSubKeyTree(LISS_REGISTRY_PATH, false);
 
             }
