@@ -140,10 +140,6 @@ namespace Evritra.Vantage.Installer
                     controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(SERVICE_START_TIMEOUT_SECONDS));
                 }
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 // Null unless registration reached the start step, because controller is assigned
@@ -199,10 +195,6 @@ namespace Evritra.Vantage.Installer
                 // delete the service entry in the registry
                 Registry.LocalMachine.DeleteSubKeyTree(LISS_REGISTRY_PATH, false);
 
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
