@@ -153,7 +153,6 @@ namespace Evritra.Vantage.Installer
                     installer.Dispose();
                 }
             }
-            return;
         }
 
         /// <summary>
@@ -207,7 +206,6 @@ namespace Evritra.Vantage.Installer
                     installer.Dispose();
                 }
             }
-            return;
         }
     }
 }
