@@ -171,7 +171,7 @@ namespace Evritra.Vantage.Installer
                     if (sc.ServiceName == SERVICE_NAME_ADDIN_SMART_SENSE)
                     {
                         // A new controller is opened rather than reusing sc, and it is kept in the
-                        // field so that finally can close it.
+                        // controller variable so that finally can close it.
                         controller = new ServiceController(SERVICE_NAME_ADDIN_SMART_SENSE);
                         if (controller.Status == ServiceControllerStatus.Running)
                         {
